@@ -80,7 +80,7 @@ namespace ProjectRename {
                 "gulpfile.js",
                 ".npmignore",
                 ".gitignore"
-                    });
+                    }.Select(x => x.Replace('\\', Path.DirectorySeparatorChar)));
             }
 
             var sourceFolder = appConfig.sourceFolder.ExtractOptions().First().Item1;
@@ -137,7 +137,7 @@ namespace ProjectRename {
                         }
 
                         foreach (var fileSubstitutionI in moduleFolders) {
-                            if (directory.Contains(fileSubstitutionI.Item1)) {
+                            if (!string.IsNullOrWhiteSpace(fileSubstitutionI.Item1) && directory.Contains(fileSubstitutionI.Item1)) {
 
                                 var files = Directory.GetFiles(directory);
                                 if (files.Length == 0) {
@@ -147,7 +147,7 @@ namespace ProjectRename {
                                 string foundModule = null;
                                 for (var i = 0; i < modulesToExtract.Count(); i++) {
                                     var mod = modulesToExtract[i];
-                                    if (directory.EndsWith("\\" + mod)) {
+                                    if (directory.EndsWith(Path.DirectorySeparatorChar + mod)) {
                                         foundModule = mod;
                                     }
                                 }
@@ -157,7 +157,7 @@ namespace ProjectRename {
                                     nw.Add(new Tuple<string, string>("import { " + subModule ?? "", "//import { " + subModule ?? ""));
                                     nw.Add(new Tuple<string, string>("{ name: \"" + subModule ?? "", "//{ name: \"" + subModule ?? ""));
                                     nw.Add(new Tuple<string, string>((subModule) ?? "", "//" + subModule));
-                                    ignoreList.Add("\\" + dirInfo.Name + "\\");
+                                    ignoreList.Add(Path.DirectorySeparatorChar + dirInfo.Name + Path.DirectorySeparatorChar);
                                 }
                             }
                         }
@@ -176,7 +176,7 @@ namespace ProjectRename {
                         if (ignoreList.Any(p => dst.Contains(p ?? ""))) {
                             continue;
                         }
-                        dst = detinationFolder + "\\" + dst;
+                        dst = detinationFolder + Path.DirectorySeparatorChar + dst;
 
                         string fileCopyFrom = null;
                         foreach (var fileSubstitutionI in fileSubstitution) {
@@ -246,7 +246,7 @@ namespace ProjectRename {
                                                 content = content.Replace(inclusionI.Item1, file);
                                             }
                                             else {
-                                                var otherFile = path.Contains(":") ? path : root + "\\" + path;
+                                                var otherFile = path.Contains(":") ? path : root + Path.DirectorySeparatorChar + path;
                                                 if (File.Exists(otherFile)) {
                                                     content = content.Replace(inclusionI.Item1, File.ReadAllText(otherFile));
                                                 }
@@ -428,7 +428,7 @@ namespace ProjectRename {
                     content = fun(content);
                 }
                 else {
-                    var otherFile = path.Contains(":") ? path : root + "\\" + path;
+                    var otherFile = path.Contains(":") ? path : root + Path.DirectorySeparatorChar + path;
                     if (File.Exists(otherFile)) {
                         content = File.ReadAllText(otherFile);
                         content = fun(content);
