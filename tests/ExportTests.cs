@@ -134,5 +134,29 @@ namespace ProjectRename.Tests {
             }
             Assert.Equal("downloaded", File.ReadAllText(Path.Combine(p.Root, "dl", "d.txt")));
         }
+
+        [Fact]
+        public void DisableDoesNothing() {
+            var p = new Project("a.ts", "a");
+            Assert.Contains("Build disabled", p.Run("disable: true\nrunBefore: touch before.txt"));
+            Assert.False(Directory.Exists(p.Export));
+            Assert.False(File.Exists(Path.Combine(p.Root, "before.txt")));
+        }
+
+        [Fact]
+        public void DeleteDestinationFirstRemovesEarlierExport() {
+            var p = new Project("a.ts", "a");
+            Directory.CreateDirectory(p.Export + "/sub");
+            File.WriteAllText(p.Export + "/sub/old.txt", "old");
+            p.Run("deleteDestinationFirst: true");
+            Assert.False(Directory.Exists(p.Export + "/sub"));
+            Assert.Equal("a", p.Read("a.ts"));
+        }
+
+        [Fact]
+        public void OpenDestinationAfterCopy() {
+            var p = new Project("a.ts", "a");
+            Assert.Contains("opened " + p.Export, p.Run("openDestinationAfterCopy: true"));
+        }
     }
 }

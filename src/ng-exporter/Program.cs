@@ -54,7 +54,7 @@ namespace ProjectRename {
                     root = new FileInfo(configBackup.First().Item1).Directory.FullName;
                 }
             }
-            var disable = String.IsNullOrWhiteSpace(appConfig.disable) ? root : appConfig.disable.Trim();
+            var disable = String.IsNullOrWhiteSpace(appConfig.disable) ? root : appConfig.disable.ExtractOptions().First().Item1;
 
             if (disable == "true") {
                 Console.WriteLine("Build disabled");
@@ -92,7 +92,7 @@ namespace ProjectRename {
             var detinationFolder = (string.IsNullOrWhiteSpace(appConfig.detinationFolder.ExtractOptions().First().Item1) ? root : appConfig.detinationFolder.ExtractOptions().First().Item1)
                 + detinationFolderSearch.Trim();
             var moduleProject = appConfig.modulesToExtract;
-            if (appConfig.deleteDestinationFirst.Trim().ToLower() == "true") {
+            if (appConfig.deleteDestinationFirst.ExtractOptions().First().Item1.ToLower() == "true") {
                 // delete destination folder and make one
                 if (Directory.Exists(detinationFolder)) {
                     var dirs = DirSearch(detinationFolder);
@@ -286,8 +286,8 @@ namespace ProjectRename {
             foreach (var r in runAfterAndContinue) {
                 RunExe(root, r.Item1, true, string.IsNullOrWhiteSpace(r.Item2) ? 0 : int.Parse(r.Item2), r.Item3, r.Item4);
             }
-            if (appConfig.openDestinationAfterCopy.Trim().ToLower() == "true") {
-                Process.Start(detinationFolder);
+            if (appConfig.openDestinationAfterCopy.ExtractOptions().First().Item1.ToLower() == "true") {
+                Process.Start(new ProcessStartInfo(detinationFolder) { UseShellExecute = true });
             }
 
             return detinationFolder;
