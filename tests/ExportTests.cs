@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace ProjectRename.Tests {
@@ -157,6 +160,24 @@ namespace ProjectRename.Tests {
         public void OpenDestinationAfterCopy() {
             var p = new Project("a.ts", "a");
             Assert.Contains("opened " + p.Export, p.Run("openDestinationAfterCopy: true"));
+        }
+
+        [Fact]
+        public void AndContinueCommandsRun() {
+            var p = new Project("a.ts", "a");
+            p.Run("runBeforeAndContinue: touch before.txt\nrunAfterAndContinue: touch after.txt");
+            var made = new[] { "before.txt", "after.txt" }.Select(f => Path.Combine(p.Root, f));
+            for (int i = 0; i < 100 && !made.All(File.Exists); i++) {
+                Thread.Sleep(100);
+            }
+            Assert.All(made, f => Assert.True(File.Exists(f), f));
+        }
+
+        [Fact]
+        public void RunBeforePrintsCommandOutput() {
+            var lines = new Project("a.ts", "a").Run("runBefore: echo said-hello").Split('\n');
+            var said = Array.IndexOf(lines, "said-hello");
+            Assert.InRange(said, Array.FindIndex(lines, l => l.StartsWith("Running echo said-hello ...")), Array.IndexOf(lines, "Running echo said-hello COMPLETED"));
         }
     }
 }

@@ -369,6 +369,7 @@ namespace ProjectRename {
                 p.EnableRaisingEvents = true;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.Start();
+                p.StandardInput.WriteLine(" " + firstString + " " + parameter + " & exit");
                 if (!dontWait) {
                     string output = "";
                     p.OutputDataReceived += (sender, args) => {
@@ -383,8 +384,6 @@ namespace ProjectRename {
 
                     p.BeginOutputReadLine();
                     p.BeginErrorReadLine();
-
-                    p.StandardInput.WriteLine(" " + firstString + " " + parameter + " & exit");
 
                     var now = DateTime.Now;
 
@@ -405,6 +404,8 @@ namespace ProjectRename {
 
                             throw new Exception("Operation timed out while running " + s);
                         }
+                    } else {
+                        p.WaitForExit();
                     }
                     p.Close();
                 }
