@@ -80,6 +80,11 @@ namespace ProjectRename.Tests {
             var p = new Project("src/environments/environment.ts", "dev", "src/environments/environment.prod.ts", "prod");
             p.Run("fileSubstitution: environment.ts ==>> environment.prod.ts");
             Assert.Equal("prod", p.Read("src/environments/environment.ts"));
+
+            var outside = Path.Combine(Path.GetDirectoryName(p.Root), "environment.prod.ts");
+            File.WriteAllText(outside, "outside");
+            p.Run("fileSubstitution: environment.ts ==>> " + outside);
+            Assert.Equal("outside", p.Read("src/environments/environment.ts"));
         }
 
         [Fact]
@@ -165,8 +170,8 @@ namespace ProjectRename.Tests {
         [Fact]
         public void AndContinueCommandsRun() {
             var p = new Project("a.ts", "a");
-            p.Run("runBeforeAndContinue: touch before.txt\nrunAfterAndContinue: touch after.txt");
-            var made = new[] { "before.txt", "after.txt" }.Select(f => Path.Combine(p.Root, f));
+            p.Run("runBeforeAndContinue: touch before.txt\nrunBeforeAndContinue: seq 100000 && touch loud.txt\nrunAfterAndContinue: touch after.txt");
+            var made = new[] { "before.txt", "loud.txt", "after.txt" }.Select(f => Path.Combine(p.Root, f));
             for (int i = 0; i < 100 && !made.All(File.Exists); i++) {
                 Thread.Sleep(100);
             }

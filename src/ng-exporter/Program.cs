@@ -183,7 +183,7 @@ namespace ProjectRename {
                             if (!string.IsNullOrWhiteSpace(fileSubstitutionI.Item1)) {
 
                                 if (f.EndsWith(fileSubstitutionI.Item1)) {
-                                    fileCopyFrom = fileSubstitutionI.Item2.Contains("\\:") ? fileSubstitutionI.Item2 : f.Replace(fileSubstitutionI.Item1, fileSubstitutionI.Item2);
+                                    fileCopyFrom = Path.IsPathFullyQualified(fileSubstitutionI.Item2) ? fileSubstitutionI.Item2 : f.Replace(fileSubstitutionI.Item1, fileSubstitutionI.Item2);
                                     break;
                                 }
                             }
@@ -219,7 +219,7 @@ namespace ProjectRename {
                         text2 = WholeFileParse(text2, "reveal", f, s => s.Replace("<!--", "").Replace("-->", ""), s => s.Replace("//", "").Replace("/*", "").Replace("*/", ""));
                         text2 = WholeFileParse(text2, "remove", f, s => "", s => "");
 
-                        text2 = string.Join(Environment.NewLine, text2.Split('\n')
+                        text2 = string.Join("\n", text2.Split('\n')
                             .Select(content => {
                                 string ns = content;
                                 for (int l = 0; l < replace.Count; l++) {
@@ -359,9 +359,9 @@ namespace ProjectRename {
             try {
                 ProcessStartInfo pr = new ProcessStartInfo();
                 pr.FileName = "cmd";
-                pr.RedirectStandardOutput = true;
+                pr.RedirectStandardOutput = !dontWait;
                 pr.RedirectStandardInput = true;
-                pr.RedirectStandardError = true;
+                pr.RedirectStandardError = !dontWait;
                 pr.UseShellExecute = false;
                 pr.WorkingDirectory = rootFolder;
                 var p = new Process();
