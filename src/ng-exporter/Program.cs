@@ -38,20 +38,20 @@ namespace ProjectRename {
             var lines = File.ReadAllText("config.nge").Split('\n');
 
             var appConfig = ExtractAppExpConfig(lines);
-            List<Tuple<string, string, string, string>> configBackup = appConfig.configTarget.ExtractOptions();
+            List<Tuple<string, string, string, string>> configTarget = appConfig.configTarget.ExtractOptions();
             var root = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            if (!string.IsNullOrWhiteSpace(configBackup.First().Item1)) {
-                if (configBackup.First().Item1.StartsWith("http://") || configBackup.First().Item1.StartsWith("https://")) {
+            if (!string.IsNullOrWhiteSpace(configTarget.First().Item1)) {
+                if (configTarget.First().Item1.StartsWith("http://") || configTarget.First().Item1.StartsWith("https://")) {
                     var webClient = new System.Net.WebClient();
-                    var file = webClient.DownloadString(configBackup.First().Item1);
+                    var file = webClient.DownloadString(configTarget.First().Item1);
                     lines = file.Split('\n');
                     appConfig = ExtractAppExpConfig(lines);
                 }
                 else {
-                    var file = File.ReadAllText(configBackup.First().Item1.Trim());
+                    var file = File.ReadAllText(configTarget.First().Item1.Trim());
                     lines = file.Split('\n');
                     appConfig = ExtractAppExpConfig(lines);
-                    root = new FileInfo(configBackup.First().Item1).Directory.FullName;
+                    root = new FileInfo(configTarget.First().Item1).Directory.FullName;
                 }
             }
             var disable = String.IsNullOrWhiteSpace(appConfig.disable) ? root : appConfig.disable.ExtractOptions().First().Item1;
@@ -86,11 +86,11 @@ namespace ProjectRename {
             var sourceFolder = appConfig.sourceFolder.ExtractOptions().First().Item1;
             sourceFolder = string.IsNullOrWhiteSpace(sourceFolder) ? root : sourceFolder;
 
-            string detinationFolderSearch = appConfig.detinationFolderSuffix.ExtractOptions().First().Item1;
-            detinationFolderSearch = string.IsNullOrWhiteSpace(detinationFolderSearch) ? "-export" : detinationFolderSearch;
+            string detinationFolderSuffix = appConfig.detinationFolderSuffix.ExtractOptions().First().Item1;
+            detinationFolderSuffix = string.IsNullOrWhiteSpace(detinationFolderSuffix) ? "-export" : detinationFolderSuffix;
 
             var detinationFolder = (string.IsNullOrWhiteSpace(appConfig.detinationFolder.ExtractOptions().First().Item1) ? root : appConfig.detinationFolder.ExtractOptions().First().Item1)
-                + detinationFolderSearch.Trim();
+                + detinationFolderSuffix.Trim();
             var moduleProject = appConfig.modulesToExtract;
             if (appConfig.deleteDestinationFirst.ExtractOptions().First().Item1.ToLower() == "true") {
                 // delete destination folder and make one
@@ -130,14 +130,14 @@ namespace ProjectRename {
                 List<string> replace;
                 var dirsInSource = DirSearch(sourceFolder);
                 {
-                    var nw = new List<Tuple<string, string>>();
+                    var moduleReplacements = new List<Tuple<string, string>>();
                     foreach (var directory in dirsInSource) {
                         if (ignoreList.Any(p => directory.Contains(p ?? ""))) {
                             continue;
                         }
 
-                        foreach (var fileSubstitutionI in moduleFolders) {
-                            if (!string.IsNullOrWhiteSpace(fileSubstitutionI.Item1) && directory.Contains(fileSubstitutionI.Item1)) {
+                        foreach (var moduleFoldersI in moduleFolders) {
+                            if (!string.IsNullOrWhiteSpace(moduleFoldersI.Item1) && directory.Contains(moduleFoldersI.Item1)) {
 
                                 var files = Directory.GetFiles(directory);
                                 if (files.Length == 0) {
@@ -154,16 +154,16 @@ namespace ProjectRename {
                                 if (string.IsNullOrWhiteSpace(foundModule)) {
                                     var dirInfo = new DirectoryInfo(directory);
                                     var subModule = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(dirInfo.Name.Replace("-", " ")).Replace(" ", "") + "Module";
-                                    nw.Add(new Tuple<string, string>("import { " + subModule ?? "", "//import { " + subModule ?? ""));
-                                    nw.Add(new Tuple<string, string>("{ name: \"" + subModule ?? "", "//{ name: \"" + subModule ?? ""));
-                                    nw.Add(new Tuple<string, string>((subModule) ?? "", "//" + subModule));
+                                    moduleReplacements.Add(new Tuple<string, string>("import { " + subModule ?? "", "//import { " + subModule ?? ""));
+                                    moduleReplacements.Add(new Tuple<string, string>("{ name: \"" + subModule ?? "", "//{ name: \"" + subModule ?? ""));
+                                    moduleReplacements.Add(new Tuple<string, string>((subModule) ?? "", "//" + subModule));
                                     ignoreList.Add(Path.DirectorySeparatorChar + dirInfo.Name + Path.DirectorySeparatorChar);
                                 }
                             }
                         }
                     }
 
-                    replace = nw.Select(x => x.Item1).ToList();
+                    replace = moduleReplacements.Select(x => x.Item1).ToList();
                 }
 
                 foreach (var dirInSource in dirsInSource) {
@@ -214,12 +214,12 @@ namespace ProjectRename {
                         }
 
                         Console.WriteLine("Doing replacements ... ");
-                        var text2 = File.ReadAllText(f);
+                        var text = File.ReadAllText(f);
 
-                        text2 = WholeFileParse(text2, "reveal", f, s => s.Replace("<!--", "").Replace("-->", ""), s => s.Replace("//", "").Replace("/*", "").Replace("*/", ""));
-                        text2 = WholeFileParse(text2, "remove", f, s => "", s => "");
+                        text = WholeFileParse(text, "reveal", f, s => s.Replace("<!--", "").Replace("-->", ""), s => s.Replace("//", "").Replace("/*", "").Replace("*/", ""));
+                        text = WholeFileParse(text, "remove", f, s => "", s => "");
 
-                        text2 = string.Join("\n", text2.Split('\n')
+                        text = string.Join("\n", text.Split('\n')
                             .Select(content => {
                                 string ns = content;
                                 for (int l = 0; l < replace.Count; l++) {
@@ -272,7 +272,7 @@ namespace ProjectRename {
                             })
                             .Where(x => x != null)
                             .ToList());
-                        File.WriteAllText(dst, text2);
+                        File.WriteAllText(dst, text);
                     }
                 }
             }
