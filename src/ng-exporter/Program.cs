@@ -293,7 +293,7 @@ namespace ProjectRename {
             return detinationFolder;
         }
 
-        private static void RunExe(string rootFolder, string s, bool dontWait, int timeoutMilliseconds, string param1, string param2) {
+        private static void RunExe(string rootFolder, string s, bool dontWait, int timeoutMilliseconds, string downloadUrl, string downloadFolder) {
             if (timeoutMilliseconds == 0) {
                 timeoutMilliseconds = 10 * 60 * 1000;
             }
@@ -302,18 +302,18 @@ namespace ProjectRename {
             }
             Console.WriteLine("Running " + s + " ... with timeout of " + timeoutMilliseconds + "ms");
 
-            if (s == "nge:download" && param1.Contains("http") && param1.Contains(":")) {
-                var uri = new Uri(param1);
+            if (s == "nge:download" && downloadUrl.Contains("http") && downloadUrl.Contains(":")) {
+                var uri = new Uri(downloadUrl);
                 string fileName = "";
                 fileName = Path.GetFileName(uri.LocalPath);
 
                 Console.WriteLine("Downloading file " + fileName + " ...");
-                param2 = param2.Contains(":") ? param2 : rootFolder + "//" + param2.TrimStart('/').TrimStart('\\');
-                if (!Directory.Exists(param2)) {
-                    Directory.CreateDirectory(param2);
+                downloadFolder = downloadFolder.Contains(":") ? downloadFolder : rootFolder + "//" + downloadFolder.TrimStart('/').TrimStart('\\');
+                if (!Directory.Exists(downloadFolder)) {
+                    Directory.CreateDirectory(downloadFolder);
                 }
                 WebClient webClient = new WebClient();
-                webClient.DownloadFile(param1, param2 + "//" + fileName);
+                webClient.DownloadFile(downloadUrl, downloadFolder + "//" + fileName);
                 Console.WriteLine("Completed Download of file " + fileName + " !");
                 return;
             }
