@@ -14,7 +14,7 @@ namespace ProjectRename {
             try {
                 Console.WriteLine("provide a file 'config.nge'");
 
-                var result = Mainer();
+                Mainer();
                 Console.WriteLine("Finished!!!");
             }
             catch (Exception ex) {
@@ -154,9 +154,9 @@ namespace ProjectRename {
                                 if (string.IsNullOrWhiteSpace(foundModule)) {
                                     var dirInfo = new DirectoryInfo(directory);
                                     var subModule = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(dirInfo.Name.Replace("-", " ")).Replace(" ", "") + "Module";
-                                    moduleReplacements.Add(new Tuple<string, string>("import { " + subModule ?? "", "//import { " + subModule ?? ""));
-                                    moduleReplacements.Add(new Tuple<string, string>("{ name: \"" + subModule ?? "", "//{ name: \"" + subModule ?? ""));
-                                    moduleReplacements.Add(new Tuple<string, string>((subModule) ?? "", "//" + subModule));
+                                    moduleReplacements.Add(new Tuple<string, string>("import { " + subModule, "//import { " + subModule));
+                                    moduleReplacements.Add(new Tuple<string, string>("{ name: \"" + subModule, "//{ name: \"" + subModule));
+                                    moduleReplacements.Add(new Tuple<string, string>(subModule, "//" + subModule));
                                     ignoreList.Add(Path.DirectorySeparatorChar + dirInfo.Name + Path.DirectorySeparatorChar);
                                 }
                             }
@@ -304,8 +304,7 @@ namespace ProjectRename {
 
             if (s == "nge:download" && downloadUrl.Contains("http") && downloadUrl.Contains(":")) {
                 var uri = new Uri(downloadUrl);
-                string fileName = "";
-                fileName = Path.GetFileName(uri.LocalPath);
+                string fileName = Path.GetFileName(uri.LocalPath);
 
                 Console.WriteLine("Downloading file " + fileName + " ...");
                 downloadFolder = downloadFolder.Contains(":") ? downloadFolder : rootFolder + "//" + downloadFolder.TrimStart('/').TrimStart('\\');
@@ -321,7 +320,6 @@ namespace ProjectRename {
             int pos = s.IndexOf(" ");
             string firstString = pos == -1 ? s : s.Substring(0, pos);
             string parameter = pos == -1 ? "" : s.Substring(pos + 1);
-            bool found = false;
             string checkedLocation = "";
             firstString = firstString.TrimStart('/').TrimStart('\\');
             var fileLocations = new List<string>() {
@@ -351,7 +349,6 @@ namespace ProjectRename {
             fileLocations.SelectMany(x => x).Select(x => new List<string>() { x, x + ".exe", x + ".cmd" }).SelectMany(x => x).ToList().ForEach(x => {
                 if (File.Exists(x)) {
                     firstString = x;
-                    found = true;
                 } else {
                     checkedLocation += x + Environment.NewLine;
                 }
@@ -444,7 +441,7 @@ namespace ProjectRename {
 
         private static string WholeFileParse(string dstTemp, string conf, string f, Func<string, string> html, Func<string, string> js) {
 
-            var configMarker = "[nge:" + conf + "]"; ;
+            var configMarker = "[nge:" + conf + "]";
             if (dstTemp.Contains(configMarker)) {
                 if ((f.EndsWith(".js") || f.EndsWith(".ts") || f.EndsWith(".htm") || f.EndsWith(".html"))) {
                     // to js/css
@@ -485,7 +482,7 @@ namespace ProjectRename {
                     splitted[0] = lastId;
                 }
 
-                splitted[1] = splitted[1].TrimStart(new char[] { });
+                splitted[1] = splitted[1].TrimStart();
                 var line = splitted[0] + ":" + splitted[1];
                 parts[i] = line;
                 if (line.StartsWith(":")) {

@@ -10,7 +10,6 @@ namespace ProjectRename
         {
             var result = s.Split(new string[] { "::>>" }, StringSplitOptions.None)
                            .Where(x => !string.IsNullOrWhiteSpace(x))
-                           .ToList()
                            .Select(x =>
                                    {
                                        var p = x.Split(new string[] { "==>>" }, StringSplitOptions.None);
